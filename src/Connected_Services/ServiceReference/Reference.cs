@@ -16,6 +16,7 @@ namespace KBpEntidBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
 
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKBpEntidWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKBpEntidWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
 
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKBpEntidWCF/AS_GetParams", ReplyAction="http://kactus/IKBpEntidWCF/AS_GetParamsResponse")]
