@@ -18,7 +18,7 @@ namespace Host
             objEntid.Set_Appserver(args[0], args[1]);
             int iResultado = objEntid.ProgramLogin(new object[] { args[2], args[3] }, out object pDataOUT, out string pStError);
             Console.WriteLine("ProgramLogin: " + iResultado + " " + pStError + " " + Texto(pDataOUT));
-            if (iResultado == 0 && pDataOUT is object[])
+            if (iResultado == 0)
             {
                 Console.WriteLine("AS_GetProviderNames: " + Texto(objEntid.AS_GetProviderNames()));
                 object objParams = DBNull.Value, objOwnerData = null;

@@ -1,7 +1,10 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
 using KactusServer;
 using Xunit;
 
@@ -58,6 +61,21 @@ namespace KBpEntidBD.Tests
         }
 
         /// <summary>
+        /// Agota en un segundo las llamadas de pEntid mientras otro hilo ocupa dos segundos la base del servidor
+        /// </summary>
+        /// <returns>El hilo que ocupa la base</returns>
+        Thread ServidorLento(KBpEntid pEntid)
+        {
+            ((IContextChannel)typeof(KBpEntid).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pEntid)).OperationTimeout = TimeSpan.FromSeconds(1);
+            object objConexion = typeof(ServidorKactus).GetField("g_conexion", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(g_servidor);
+            ManualResetEvent objOcupada = new ManualResetEvent(false);
+            Thread objHilo = new Thread(() => { lock (objConexion) { objOcupada.Set(); Thread.Sleep(2000); } });
+            objHilo.Start();
+            objOcupada.WaitOne();
+            return objHilo;
+        }
+
+        /// <summary>
         /// Filas de EjecutarSQL
         /// </summary>
         static object[] Consultar(KBpEntid pEntid, params object[] pDataIN)
@@ -67,16 +85,22 @@ namespace KBpEntidBD.Tests
         }
 
         [Fact]
-        public void ProgramLoginSinServidorDevuelveElErrorDeConexion()
+        public void ProgramLoginSinServidorOConTiempoAgotadoDevuelveUnoYElError()
         {
             KBpEntid objEntid = new KBpEntid();
             objEntid.Set_Appserver("127.0.0.1:" + PuertoLibre(), "KBpEntidWCF");
 
             int iResultado = objEntid.ProgramLogin(new object[] { "ADMIN", "kactus" }, out object pDataOUT, out string pStError);
 
-            Assert.Equal(0, iResultado);
+            Assert.Equal(1, iResultado);
             Assert.Equal(0, pDataOUT);
             Assert.False(string.IsNullOrEmpty(pStError));
+
+            objEntid = Crear();
+            Thread objHilo = ServidorLento(objEntid);
+            Assert.Equal(1, objEntid.ProgramLogin(new object[] { "ADMIN", "kactus" }, out pDataOUT, out pStError));
+            Assert.False(string.IsNullOrEmpty(pStError));
+            objHilo.Join();
         }
 
         [Fact]
@@ -116,6 +140,10 @@ namespace KBpEntidBD.Tests
             object[] arrErrores = (object[])objEntid.AS_ApplyUpdates("DIVIPOL", new object[] { new object[] { "05001", "OTRA" } }, -1, out iErrorCount, ref objOwnerData);
             Assert.Equal(1, iErrorCount);
             Assert.Contains("UNIQUE", (string)Assert.Single(arrErrores));
+
+            Thread objHilo = ServidorLento(objEntid);
+            Assert.Throws<COMException>(() => objEntid.AS_ApplyUpdates("DIVIPOL", new object[] { new object[] { "50001", "VILLAVICENCIO" } }, -1, out iErrorCount, ref objOwnerData));
+            objHilo.Join();
         }
 
         [Fact]
@@ -184,6 +212,9 @@ namespace KBpEntidBD.Tests
             Assert.Equal(3, Consultar(objEntid, "SELECT * FROM DIVIPOL").Length);
             Assert.Equal(1, objEntid.EjecutarSQL(new object[] { "SELECT * FROM NADA" }, out object pDataOUT, out string pStError));
             Assert.Contains("no such table", pStError);
+            Thread objHilo = ServidorLento(objEntid);
+            Assert.Throws<COMException>(() => objEntid.EjecutarSQL(new object[] { "INSERT INTO RMT VALUES (1, 2026, 12)" }, out object objOut, out string pStErrorSQL));
+            objHilo.Join();
 
             Assert.Equal(0, objEntid.Divipol(new object[] { "11001" }, out pDataOUT, out pStError));
             Assert.Equal(new object[] { "11001", "BOGOTA D.C." }, pDataOUT);

@@ -55,16 +55,10 @@ namespace KBpEntidBD
                 return Result;
 
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                Result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (Result == null)
-                    return DBNull.Value;
-
-                return Result;
-
+                throw new COMException(e.GetType().FullName + this.Message);
             }
             catch (Exception e)
             {
@@ -370,13 +364,13 @@ namespace KBpEntidBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -625,15 +619,10 @@ namespace KBpEntidBD
                 return iResultado;
 
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                object[] objIN = (object[])pDataIN;
-                object[] objOut;
-                int iResultado = com.EjecutarSQL(objIN, out objOut, out pStError);
-                pDataOUT = objOut;
-                return iResultado;
-
+                throw new COMException(e.GetType().FullName + "  " + this.Message);
             }
             catch (Exception e)
             {
