@@ -15,11 +15,11 @@ namespace KactusDiscovery
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="server">Servidor de aplicaciones como host:puerto</param>
-        /// <param name="service">Nombre del servicio en el servidor</param>
-        public ServiceWrapper(string server, string service)
+        /// <param name="pStServidor">Servidor de aplicaciones como host:puerto</param>
+        /// <param name="pStServicio">Nombre del servicio en el servidor</param>
+        public ServiceWrapper(string pStServidor, string pStServicio)
         {
-            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + server + "/" + service)).CreateChannel();
+            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + pStServidor + "/" + pStServicio)).CreateChannel();
         }
     }
 }

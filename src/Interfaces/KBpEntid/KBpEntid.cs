@@ -20,8 +20,8 @@ namespace KBpEntidBD
         private object g_data_in; //Data de entrada para programLogin
         private object g_data_out; //Data de salida para programLogin
         private string g_Txterror;//txt de error para programLogin
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
@@ -294,7 +294,7 @@ namespace KBpEntidBD
         /// </summary>
         void InicializaServer()
         {
-            Set_Appserver((string)g_valueA, (string)g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             int iRes = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (iRes == 1)
                 throw new COMException(g_Txterror);
@@ -303,13 +303,13 @@ namespace KBpEntidBD
         /// <summary>
         /// Asigna la configuración al WCF
         /// </summary>
-        /// <param name="valueA"></param>
-        /// <param name="valueB"></param>
-        public void Set_Appserver(string valueA, string valueB)
+        /// <param name="pStServidor">Servidor de aplicaciones como host:puerto</param>
+        /// <param name="pStServicio">Nombre del servicio en el servidor</param>
+        public void Set_Appserver(string pStServidor, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IKBpEntidWCF>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
+            com = new ServiceWrapper<IKBpEntidWCF>(pStServidor, pStServicio).Channel;
         }
 
         /// <summary>

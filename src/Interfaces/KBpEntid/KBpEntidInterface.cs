@@ -6,7 +6,7 @@ namespace KBpEntidBD
     [ComVisible(true), Guid("BBE52506-458F-4188-9D33-A9FB2B4D82D6")]
     public interface IKBpEntid
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
