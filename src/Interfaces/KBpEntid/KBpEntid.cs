@@ -397,9 +397,9 @@ namespace KBpEntidBD
 
             try
             {
-                object[] pDataOUT1;
-                int iResultado = com.Generic(arrDatain, out pDataOUT1);
-                pDataOUT = pDataOUT1;
+                object[] objOut;
+                int iResultado = com.Generic(arrDatain, out objOut);
+                pDataOUT = objOut;
 
                 return iResultado;
             }
@@ -497,9 +497,9 @@ namespace KBpEntidBD
             try
             {
                 object[] objArrPrograma = (object[])pArrPrograma;
-                object[] pDataOUT1;
-                com.BuscarPathProgramaArreglo(objArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT1);
-                pDataOUT = pDataOUT1;
+                object[] objOut;
+                com.BuscarPathProgramaArreglo(objArrPrograma, pStParams, pStTipUsua, pStCodUsua, out objOut);
+                pDataOUT = objOut;
             }
             catch (FaultException ex)
             {
