@@ -591,7 +591,7 @@ namespace KBpEntidBD
         /// <param name="pDataIN">Data de entrada</param>
         /// <param name="pDataOUT">Date de salida</param>
         /// <param name="pStError">Cadena de error</param>
-        /// <returns>Devuelve 0 en caso de ok, 1 en caso de ok</returns>
+        /// <returns>Devuelve 0 en caso de ok, 1 en caso de no ok</returns>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
 
@@ -636,7 +636,7 @@ namespace KBpEntidBD
         /// <param name="pDataIn">Data de entrada</param>
         /// <param name="pDataOut">Data de salida</param>
         /// <param name="pStError">Cadena de error</param>
-        /// <returns>Devuelve 0 en caso de ok, 1 en caso de ok</returns>
+        /// <returns>Devuelve 0 en caso de ok, 1 en caso de no ok</returns>
         public int Divipol(object pDataIn, out object pDataOut, out string pStError)
         {
 
@@ -673,7 +673,7 @@ namespace KBpEntidBD
         /// <param name="pDataIn">Data de entrada</param>
         /// <param name="pDataOut">Data de salida</param>
         /// <param name="pStError">cadena de error</param>
-        /// <returns>Devuelve 0 en caso de ok, 1 en caso de ok</returns>
+        /// <returns>Devuelve 0 en caso de ok, 1 en caso de no ok</returns>
         public int InvocaDLL(object pDataIn, out object pDataOut, out string pStError)
         {
 
